@@ -304,7 +304,7 @@ namespace HawkeyeAIBridge.Tools
         {
             var outline = new List<string>();
             // Each line is tested on its own. Group 2 is the kind keyword and group 3 the name.
-            var pattern = new Regex(@"^\s*(public|private|protected|internal)?\s*(class|interface|struct|enum|async\s+)?(\w+)\s*[:{(\[]", RegexOptions.Multiline);
+            var pattern = new Regex(@"^\s*(public|private|protected|internal)?\s*((?:class|interface|struct|enum|async)\s+)?(\w+)\s*[:{(\[]", RegexOptions.Multiline);
 
             for (int i = 0; i < lines.Length; i++)
             {
