@@ -354,8 +354,8 @@ namespace HawkeyeAIBridge.Tools
                 return identifierMatch.Groups[1].Value.Trim();
             }
 
-            // Look for PascalCase identifiers
-            var pascalMatches = Regex.Matches(userMessage, @"\b[A-Z][a-zA-Z]+(?::[A-Z][a-zA-Z]+)?\b");
+            // Look for PascalCase identifiers of two or more parts
+            var pascalMatches = Regex.Matches(userMessage, @"\b[A-Z][a-z]+[A-Z][a-zA-Z]*(?::[A-Z][a-zA-Z]+)?\b");
             if (pascalMatches.Count > 0)
             {
                 return pascalMatches[0].Value;
@@ -418,15 +418,14 @@ namespace HawkeyeAIBridge.Tools
             // A line that starts with an optional modifier and keyword, then a word followed by
             // ':', '{', '(' or '['. Without a keyword the type is reported as "Member", so calls
             // such as "Foo(" or attribute lines are listed too.
-            var classRegex = new Regex(@"^\s*(public|private|protected|internal)?\s*(class|interface|struct|enum|async\s+)?(\w+)\s*[:{(\[]", RegexOptions.Multiline);
+            var classRegex = new Regex(@"^\s*(public|private|protected|internal)?\s*((?:class|interface|struct|enum|async)\s+)?(\w+)\s*[:{(\[]", RegexOptions.Multiline);
 
             for (int i = 0; i < lines.Length; i++)
             {
                 var match = classRegex.Match(lines[i]);
                 if (match.Success)
                 {
-                    // Trim removes the trailing whitespace that the "async\s+" alternative
-                    // captures.
+                    // Trim removes the whitespace captured after the keyword.
                     var type = match.Groups[2].Value.Trim();
                     var name = match.Groups[3].Value;
                     

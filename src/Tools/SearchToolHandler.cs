@@ -253,8 +253,8 @@ namespace HawkeyeAIBridge.Tools
                 return match.Groups[1].Value.Trim();
             }
 
-            // Look for capitalized identifiers (function/class names)
-            var identifiers = Regex.Matches(userMessage, @"\b[A-Z][a-zA-Z]+(?::[A-Z][a-zA-Z]+)?\b");
+            // Look for PascalCase identifiers of two or more parts (function/class names)
+            var identifiers = Regex.Matches(userMessage, @"\b[A-Z][a-z]+[A-Z][a-zA-Z]*(?::[A-Z][a-zA-Z]+)?\b");
             if (identifiers.Count > 0)
             {
                 return identifiers[0].Value;

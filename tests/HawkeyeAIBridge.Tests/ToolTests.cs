@@ -100,6 +100,9 @@ namespace HawkeyeAIBridge.Tests
             Assert.Equal("2,10", search["groups"]);
             Assert.Contains("- `/src/A.cs` (3 matches)", text);
             Assert.Contains("- `/src/B.cs` (1 match)", text);
+
+            await bridge.Call("auto_search", new() { ["userMessage"] = "Where is ConfigLoader used?" });
+            Assert.Equal("ConfigLoader", hawkeye.Searches[1]["query"]);
         }
 
         [Fact]
