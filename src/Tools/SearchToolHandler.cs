@@ -311,15 +311,15 @@ namespace HawkeyeAIBridge.Tools
                 var match = pattern.Match(lines[i]);
                 if (match.Success)
                 {
-                    var modifier = match.Groups[2].Value.Trim();
+                    var kind = match.Groups[2].Value.Trim();
                     var name = match.Groups[3].Value;
                     var lineNum = i + 1;
 
                     // Lines with no kind keyword captured are listed as "Member".
-                    if (string.IsNullOrEmpty(modifier))
-                        modifier = "Member";
+                    if (string.IsNullOrEmpty(kind))
+                        kind = "Member";
 
-                    outline.Add($"  *Line {lineNum}:* `{modifier} {name}`");
+                    outline.Add($"  *Line {lineNum}:* `{kind} {name}`");
                 }
             }
 
