@@ -45,8 +45,7 @@ namespace HawkeyeAIBridge.Tools
                 }
 
                 // Format as readable text
-                string formattedResults = FormatSearchResults(query, results, maxResults, groupMasks);
-                return formattedResults;
+                return FormatSearchResults(query, results, maxResults, groupMasks);
             }
             catch (Exception ex)
             {
