@@ -348,10 +348,10 @@ namespace HawkeyeAIBridge.Tools
             }
 
             // Look for an explicit "search for ..." phrase
-            var identifierMatch = Regex.Match(userMessage, @"search\s+(?:for)?\s*[:=]?\s*([^.!?\n]+)", RegexOptions.IgnoreCase);
-            if (identifierMatch.Success)
+            var searchPhraseMatch = Regex.Match(userMessage, @"search\s+(?:for)?\s*[:=]?\s*([^.!?\n]+)", RegexOptions.IgnoreCase);
+            if (searchPhraseMatch.Success)
             {
-                return identifierMatch.Groups[1].Value.Trim();
+                return searchPhraseMatch.Groups[1].Value.Trim();
             }
 
             // Look for PascalCase identifiers of two or more parts
